@@ -264,9 +264,9 @@ namespace AR_TaskHandler
                 }
             }
 
-            if (logDir.Length > 0 && !logDir.EndsWith(@"\"))
+            if (logDir.Length > 0 && !logDir.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                logDir = logDir + @"\";
+                logDir = logDir + Path.DirectorySeparatorChar;
             };
             appLogFile = logDir + System.IO.Path.GetFileNameWithoutExtension(appPath) + "_" + DateTime.Now.ToString("ddMMyyyy_H_mm_ss") + ".log";
 
@@ -358,7 +358,7 @@ namespace AR_TaskHandler
                                 {
                                     // Create log dir, when it does not exist
                                     Directory.CreateDirectory(testDirectory);
-                                    newLogFile = Path.IsPathRooted(tasks.LogFile) ? tasks.LogFile : Directory.GetCurrentDirectory() + @"\" + tasks.LogFile;
+                                    newLogFile = Path.IsPathRooted(tasks.LogFile) ? tasks.LogFile : Path.Combine(Directory.GetCurrentDirectory(), tasks.LogFile);
                                 }
                                 catch (Exception e)
                                 {
@@ -368,7 +368,7 @@ namespace AR_TaskHandler
                             }
                             else
                             {
-                                newLogFile = Path.IsPathRooted(tasks.LogFile) ? tasks.LogFile : Directory.GetCurrentDirectory() + @"\" + tasks.LogFile;
+                                newLogFile = Path.IsPathRooted(tasks.LogFile) ? tasks.LogFile : Path.Combine(Directory.GetCurrentDirectory(), tasks.LogFile);
                             }
                             if (newLogFile != "")
                             {

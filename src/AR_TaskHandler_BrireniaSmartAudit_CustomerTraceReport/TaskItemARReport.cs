@@ -7,7 +7,6 @@ using System.Text;
 using System.Xml.Serialization;
 using System.Data;
 using System.Data.SqlClient;
-using ExtensionMethods;
 using ICSharpCode.SharpZipLib.Zip;
 
 using ITAM;
@@ -144,7 +143,7 @@ namespace AR_TaskHandler
 
 					if (string.IsNullOrEmpty(templateFile))
 					{
-						ExportToXlsx.CreateXlsxFile(outputFile, sheetName);
+						ExportToXlsx.CreateXlsxFile(outputFile, sheetName, 1);
 						newXlsxFile = true;
 					} else
 						if (File.Exists(templateFile))
@@ -152,7 +151,7 @@ namespace AR_TaskHandler
 							File.Copy(templateFile, outputFile);
 						} else
 						{
-							ExportToXlsx.CreateXlsxFile(outputFile, sheetName);
+							ExportToXlsx.CreateXlsxFile(outputFile, sheetName, 1);
 							newXlsxFile = true;
 						}
 
@@ -342,8 +341,8 @@ namespace AR_TaskHandler
 		private static void CompressFolder(string folderToCompres, string fileName, string fileDestFolderName, string filter = "*.xlsx")
 		{
 			// Delete old zip file
-			if (File.Exists(fileDestFolderName + @"\" + fileName))
-				File.Delete(fileDestFolderName + @"\" + fileName);
+			if (File.Exists(Path.Combine(fileDestFolderName, fileName)))
+				File.Delete(Path.Combine(fileDestFolderName, fileName));
 
 			string[] sFilesToZip = Directory.GetFiles(folderToCompres, filter);
 
@@ -384,7 +383,7 @@ namespace AR_TaskHandler
 			}
 
 			if (File.Exists(fileName))
-				File.Move(fileName, fileDestFolderName + @"\" + fileName);
+				File.Move(fileName, Path.Combine(fileDestFolderName, fileName));
 		}
 
 		private static void UncompresFile(string archiveFilenameIn, string outFolder)

@@ -1,5 +1,3 @@
-using AR_TaskHandler.DynaData;
-using AR_TaskHandler.OracleTools;
 using System;
 using System.Data.SqlClient;
 using System.Net.Mail;

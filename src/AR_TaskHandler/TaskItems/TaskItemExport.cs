@@ -303,15 +303,15 @@ namespace AR_TaskHandler
                     var attachments = EmailAttachmentsStr.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries);
                     emailAttachments = attachments.Select(p => p.Trim()).ToList();
                     Email.SendSmtpMail(
-                        to: mailFrom,
-                        subject: sub,
-                        body: EmailBody,
-                        attachments: emailAttachments,
-                        smtpServer: SMTPserver,
-                        port: SMTPport,
-                        from: EmailFrom,
-                        cc: mailCC,
-                        bcc: mailBCC
+                        Recipients: mailFrom,
+                        Subject: sub,
+                        Body: EmailBody,
+                        Files: emailAttachments,
+                        SmtpServer: SMTPserver,
+                        SMTPport: SMTPport,
+                        SmtpEmailFrom: EmailFrom,
+                        CarbonCopies: mailCC,
+                        BCarbonCopies: mailBCC
                         );
                 }
 
@@ -338,9 +338,9 @@ namespace AR_TaskHandler
                     Directory.CreateDirectory(archivePath);
                 }
 
-                if (!archivePath.EndsWith("\\"))
+                if (!archivePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
-                    archivePath += "\\";
+                    archivePath += Path.DirectorySeparatorChar;
                 }
                 var attachments = EmailAttachmentsStr.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries);
                 var files = attachments.Select(p => p.Trim()).ToList();

@@ -236,9 +236,9 @@ namespace AR_TaskHandler
             if (!string.IsNullOrEmpty(this.ArchiveDir))
             {
                 var archivePath = string.Format(this.ArchiveDir, DateTime.Now);
-                if (!archivePath.EndsWith("\\"))
+                if (!archivePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
-                    archivePath += "\\";
+                    archivePath += Path.DirectorySeparatorChar;
                 }
                 if (!Directory.Exists(archivePath))
                 {
@@ -316,9 +316,9 @@ namespace AR_TaskHandler
             if (!string.IsNullOrEmpty(this.ArchiveDir))
             {
                 var archivePath = string.Format(this.ArchiveDir, DateTime.Now);
-                if (!archivePath.EndsWith("\\"))
+                if (!archivePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
-                    archivePath += "\\";
+                    archivePath += Path.DirectorySeparatorChar;
                 }
                 if (!Directory.Exists(archivePath))
                 {

@@ -382,9 +382,9 @@ isnull(Analyst_Email, ''), isnull(Analyst_Name, ''), t.cost, t.number, d.Custome
                 int rowsSerialNumber = 0;
                 int rowsParent = 0;
 
-                fileOutputAssetGroup = Path.GetDirectoryName(OutputFileAssetGroup) + "\\" + Path.GetRandomFileName();
-                fileOutputSerialNumber = Path.GetDirectoryName(OutputFileSerialNumber) + "\\" + Path.GetRandomFileName();
-                fileOutputParent = Path.GetDirectoryName(OutputFileParent) + "\\" + Path.GetRandomFileName();
+                fileOutputAssetGroup = Path.Combine(Path.GetDirectoryName(OutputFileAssetGroup), Path.GetRandomFileName());
+                fileOutputSerialNumber = Path.Combine(Path.GetDirectoryName(OutputFileSerialNumber), Path.GetRandomFileName());
+                fileOutputParent = Path.Combine(Path.GetDirectoryName(OutputFileParent), Path.GetRandomFileName());
 
                 if (string.IsNullOrEmpty(SheetAssetGroup))
                     SheetAssetGroup = "Asset Group Update";
@@ -637,8 +637,8 @@ isnull(Analyst_Email, ''), isnull(Analyst_Name, ''), t.cost, t.number, d.Custome
                 if (!Directory.Exists(arcDir))
                     Directory.CreateDirectory(arcDir);
 
-                if (!arcDir.EndsWith("\\"))
-                    arcDir += "\\";
+                if (!arcDir.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                    arcDir += Path.DirectorySeparatorChar;
                 var fileInArchiveAssetGroup = arcDir + Path.GetFileName(fileOutputAssetGroup);
                 var fileInArchiveSerialNumber = arcDir + Path.GetFileName(fileOutputSerialNumber);
                 var fileInArchiveParent = arcDir + Path.GetFileName(fileOutputParent);
