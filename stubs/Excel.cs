@@ -46,7 +46,8 @@ namespace Excel
                 while (reader.Read())
                 {
                     var values = new object[reader.FieldCount];
-                    reader.GetValues(values);
+                    for (int i = 0; i < values.Length; i++)
+                        values[i] = reader.GetValue(i);
                     for (int i = table.Columns.Count; i < values.Length; i++)
                     {
                         string name = headerRow ? values[i]?.ToString() : null;

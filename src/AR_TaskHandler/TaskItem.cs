@@ -210,9 +210,11 @@ namespace AR_TaskHandler
         protected string GetStringQuery(String Query)
         {
             string RetVal = "";
+            using (SqlConnection conn = new SqlConnection(Program.connString))
             using (SqlCommand queryCommand = new SqlCommand())
             {
-                queryCommand.Connection = SQLConnector;
+                conn.Open();
+                queryCommand.Connection = conn;
                 queryCommand.CommandType = CommandType.Text;
                 queryCommand.CommandText = Query;
                 queryCommand.CommandTimeout = 1800;

@@ -397,7 +397,7 @@ namespace AR_TaskHandler
                 using (SpreadsheetDocument spreadSheetDocument = SpreadsheetDocument.Open(docName, true))
                 {
                     WorkbookPart workBook = spreadSheetDocument.WorkbookPart;
-                    WorksheetPart originalSheet = workBook.WorksheetParts.First();
+                    WorksheetPart originalSheet = GetWorksheetPartByNameOrFirst(spreadSheetDocument, sheetName);
                     string origninalSheetId = workBook.GetIdOfPart(originalSheet);
 
                     WorksheetPart replacementSheet = workBook.AddNewPart<WorksheetPart>();
