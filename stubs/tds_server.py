@@ -171,7 +171,7 @@ def column_kind(values):
     if vals and all(isinstance(v, int) for v in vals):
         return ('int', 4) if all(-2 ** 31 <= v < 2 ** 31 for v in vals) else ('int', 8)
     if vals and all(isinstance(v, (int, float)) for v in vals):
-        return 'decimal', (38, min(12, max(-decimal.Decimal(repr(v)).as_tuple().exponent for v in vals)))
+        return 'decimal', (38, min(12, max(-decimal.Decimal(repr(round(v, 10))).as_tuple().exponent for v in vals)))
     if vals and all(isinstance(v, str) and DT_RE.fullmatch(v) for v in vals):
         return 'datetime', None
     return 'nvarchar', 0xFFFF if any(len(str(v)) > 4000 for v in vals) else 8000
