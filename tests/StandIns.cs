@@ -165,17 +165,19 @@ namespace AR_TaskHandler.Tests
         public object[] Monitoring(string name) =>
             Rows("SELECT iCount, iCurrent, iError, iInserted, ilStatus FROM Process WHERE sName = '" + name + "' ORDER BY ProcessId DESC").First();
 
-        /// <summary>The messages the SMTP stand-in printed since the last call: headers, and base64 parts decoded.</summary>
-        public List<string> Mails()
+        /// <summary>The messages the SMTP stand-in printed since the last call (waiting for the expected count): headers, and base64 parts decoded.</summary>
+        public List<string> Mails(int expected = 0)
         {
             string text;
+            for (int i = 0; i < 100 && Regex.Matches(Text(), "END MESSAGE").Count < expected; i++)
+                Thread.Sleep(100);
             lock (smtpOut)
             {
                 text = smtpOut.ToString();
                 smtpOut.Clear();
             }
             var mails = new List<string>();
-            foreach (string block in text.Split(new[] { "---------- MESSAGE FOLLOWS ----------" }, StringSplitOptions.RemoveEmptyEntries).Skip(1))
+            foreach (string block in text.Split(new[] { "---------- MESSAGE FOLLOWS ----------" }, StringSplitOptions.None).Skip(1))
             {
                 var sb = new StringBuilder();
                 var base64 = new StringBuilder();
@@ -194,6 +196,11 @@ namespace AR_TaskHandler.Tests
                 mails.Add(sb.ToString());
             }
             return mails;
+        }
+
+        private string Text()
+        {
+            lock (smtpOut) return smtpOut.ToString();
         }
 
         private static void Flush(StringBuilder base64, StringBuilder sb)
