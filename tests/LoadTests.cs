@@ -70,7 +70,7 @@ namespace AR_TaskHandler.Tests
         }
 
         [Fact]
-        public void Excel_load_of_chosen_sheet_with_header_row_columns_and_mapping()
+        public void Excel_load_of_xlsx_sheet_with_header_row_columns_and_mapping_and_of_xls()
         {
             string dir = s.NewCase();
             s.Exec("CREATE TABLE xlsx_target (Code nvarchar(20), Amount float)");
@@ -85,6 +85,7 @@ namespace AR_TaskHandler.Tests
                     new object[] { "A1", "skip me", 10.5 },
                     new object[] { "B2", "skip me", 3 },
                 }));
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "book.xls"), Path.Combine(dir, "in", "book.xls"));
             var run = s.RunTasks(dir, @"
   <TaskItem xsi:type=""TaskItemLoadData"">
     <Name>XlsxLoadTest</Name>
@@ -97,12 +98,21 @@ namespace AR_TaskHandler.Tests
     <ColumnsMapping>1=Code,3=Amount</ColumnsMapping>
     <ColumnsToLoad>1,3</ColumnsToLoad>
     <ArchiveDir>archive</ArchiveDir>
+  </TaskItem>
+  <TaskItem xsi:type=""TaskItemLoadData"">
+    <Name>XlsLoadTest</Name>
+    <LoadType>EXCEL</LoadType>
+    <DestinationTable>xlsx_target</DestinationTable>
+    <Truncate>false</Truncate>
+    <InputFile>in/book.xls</InputFile>
   </TaskItem>");
 
             Assert.Equal(0, run.Code);
             var rows = s.Rows("SELECT Code, Amount FROM xlsx_target ORDER BY Code");
             Assert.Equal(new object[] { "A1", 10.5m }, rows[0]);
             Assert.Equal(new object[] { "B2", 3m }, rows[1]);
+            Assert.Equal(new object[] { "X1", 1.5m }, rows[2]);
+            Assert.Equal(new object[] { "X2", 2m }, rows[3]);
             Assert.Single(Directory.GetFiles(Path.Combine(dir, "archive"), "book_*.xlsx"));
             Assert.Equal(2, s.Monitoring("XlsxLoadTest")[3]);
         }
