@@ -93,23 +93,18 @@ def run_procedure(conn, name, given):
 
 # ---- TDS types ----
 
-FIXED = {0x30: 'B', 0x32: 'B', 0x34: '<h', 0x38: '<i', 0x7F: '<q', 0x3B: '<f', 0x3E: '<d'}
-
-
 def u16(buf, pos):
     return struct.unpack_from('<H', buf, pos)[0]
 
 
 def read_type(buf, pos):
     t = buf[pos]
-    if t in (0x26, 0x68, 0x6D, 0x6F, 0x6E):
+    if t in (0x26, 0x68, 0x6D, 0x6F):
         return (t, buf[pos + 1]), pos + 2
     if t in (0x6A, 0x6C):
         return (t, buf[pos + 3]), pos + 4
     if t in (0xE7, 0xA7, 0xAF, 0xEF):
         return (t, u16(buf, pos + 1)), pos + 8
-    if t in FIXED or t == 0x3D:
-        return (t, 0), pos + 1
     raise ValueError('TDS type 0x%02X is not served by this stand-in' % t)
 
 
@@ -119,11 +114,6 @@ def decode_datetime(days, ticks):
 
 def read_value(buf, pos, typ):
     t, arg = typ
-    if t in FIXED:
-        size = struct.calcsize(FIXED[t])
-        return struct.unpack_from(FIXED[t], buf, pos)[0], pos + size
-    if t == 0x3D:
-        return decode_datetime(*struct.unpack_from('<iI', buf, pos)), pos + 8
     if t in (0xE7, 0xA7, 0xAF, 0xEF):
         enc = 'utf-16le' if t in (0xE7, 0xEF) else 'cp1252'
         if arg == 0xFFFF:  # PLP
@@ -155,13 +145,7 @@ def read_value(buf, pos, typ):
     if t == 0x6D:
         return struct.unpack('<f' if n == 4 else '<d', data)[0], pos
     if t == 0x6F:
-        if n == 4:
-            days, minutes = struct.unpack('<HH', data)
-            return decode_datetime(days, minutes * 60 * 300), pos
         return decode_datetime(*struct.unpack('<iI', data)), pos
-    if t == 0x6E:
-        raw = struct.unpack('<i', data)[0] if n == 4 else (struct.unpack('<i', data[:4])[0] << 32) | struct.unpack('<I', data[4:])[0]
-        return raw / 10000, pos
     value = decimal.Decimal(int.from_bytes(data[1:], 'little')).scaleb(-arg)
     return float(value if data[0] else -value), pos
 
