@@ -20,7 +20,6 @@ namespace Oracle.ManagedDataAccess.Client
         }
 
         public void Open() => Connection.Open();
-        public void Close() => Connection.Close();
         public void Dispose() => Connection.Dispose();
     }
 

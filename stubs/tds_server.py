@@ -212,13 +212,8 @@ def encode_value(kind, arg, v):
         d = decimal.Decimal(repr(v))
         mag = int(abs(d).scaleb(arg[1]).to_integral_value())
         return bytes([17, 0 if d < 0 else 1]) + mag.to_bytes(16, 'little')
-    if kind == 'datetime':
-        dt = datetime.datetime.fromisoformat(v)
-        delta = dt - EPOCH
-        return b'\x08' + struct.pack('<iI', delta.days, round((delta.seconds + delta.microseconds / 1e6) * 300))
-    if kind == 'float':
-        return b'\x08' + struct.pack('<d', float(v))
-    return b'\x01' + bytes([1 if v else 0])
+    delta = datetime.datetime.fromisoformat(v) - EPOCH
+    return b'\x08' + struct.pack('<iI', delta.days, round((delta.seconds + delta.microseconds / 1e6) * 300))
 
 
 def b_varchar(s):
