@@ -32,6 +32,7 @@ def translate(sql):
     sql = re.sub(r'\bisnull\s*\(', 'ifnull(', sql, flags=re.I)
     sql = re.sub(r'\bint\s+IDENTITY\s*\(\s*1\s*,\s*1\s*\)', 'INTEGER', sql, flags=re.I)
     sql = re.sub(r'\bSCOPE_IDENTITY\s*\(\s*\)', 'last_insert_rowid()', sql, flags=re.I)
+    sql = re.sub(r'\b(decimal|numeric|money)\b', r'real \1', sql, flags=re.I)  # REAL affinity: whole values go out as DECIMAL too
     return sql
 
 

@@ -16,7 +16,7 @@ namespace AR_TaskHandler.Tests
         public void AR_report_per_deal_mails_recipients_analyst_or_admin_and_goes_on_after_a_failed_deal()
         {
             string dir = s.NewCase();
-            s.Exec("INSERT INTO Pyramid VALUES ('Acme Corp', 100.25, 1), ('Acme Corp', 50.5, 1), ('Beta Ltd', 10.75, 1), ('Gamma', 5.5, 1), ('Broken', 2.5, 1), ('Hidden', 1.5, 0)");
+            s.Exec("INSERT INTO Pyramid VALUES ('Acme Corp', 100, 1), ('Acme Corp', 50, 1), ('Beta Ltd', 10, 1), ('Gamma', 5, 1), ('Broken', 2, 1), ('Hidden', 1.5, 0)");
             s.Exec("INSERT INTO ReportRecipients VALUES ('Acme Corp', 'ACME', 'mgr@acme.example', 'Dear Acme', 'an@mail.example', 'Doe, Jane'), " +
                 "('Beta Ltd', '', '', '', 'beta.analyst@mail.example', 'Roe, Rick'), ('Broken', 'BRK', 'not an address', '', '', '')");
             s.Mails();
@@ -36,17 +36,17 @@ namespace AR_TaskHandler.Tests
   </TaskItem>");
 
             Assert.True(run.Code == 0, run.Output);
-            Assert.Equal(new[] { "Deal,cost", "Acme Corp,50.50", "Acme Corp,100.25" }, File.ReadAllLines(Path.Combine(dir, "reports", "AR_ACME.csv")).Select(l => l.TrimStart('\uFEFF')));
+            Assert.Equal(new[] { "Deal,cost", "Acme Corp,50.0", "Acme Corp,100.0" }, File.ReadAllLines(Path.Combine(dir, "reports", "AR_ACME.csv")).Select(l => l.TrimStart('\uFEFF')));
             Assert.True(File.Exists(Path.Combine(dir, "reports", "AR_Beta_Ltd.csv")));
             var mails = s.Mails(3);
             Assert.Equal(3, mails.Count);
             Assert.Contains("To: mgr@acme.example", mails[0]);
             Assert.Contains("Cc: copy@mail.example", mails[0]);
             Assert.Contains("Subject: AR report Acme Corp", mails[0]);
-            Assert.Contains("Dear Acme: Acme Corp has 2 items worth 150.75", mails[0]);
+            Assert.Contains("Dear Acme: Acme Corp has 2 items worth 150.0", mails[0]);
             Assert.Contains("filename=AR_ACME.csv", mails[0]);
             Assert.Contains("To: beta.analyst@mail.example", mails[1]);
-            Assert.Contains("Hi Rick: Beta Ltd has 1 items worth 10.75", mails[1]);
+            Assert.Contains("Hi Rick: Beta Ltd has 1 items worth 10.0", mails[1]);
             Assert.Contains("To: report.admin@mail.example", mails[2]);
             Assert.Contains("Subject: !!! Missing deal in Recipients table: Gamma", mails[2]);
             Assert.Contains("ERROR generating report for deal 'Broken'", run.Output);

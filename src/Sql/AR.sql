@@ -23,7 +23,7 @@ CREATE TABLE Process (
 
 CREATE TABLE Pyramid (
     [Responsible Entity Name] nvarchar(255),
-    cost float,
+    cost decimal(18,2),
     mark_for_report bit
 );
 
