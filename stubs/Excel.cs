@@ -9,6 +9,7 @@ namespace Excel
     {
         bool IsFirstRowAsColumnNames { get; set; }
         DataSet AsDataSet();
+        void Close();
     }
 
     public static class ExcelReaderFactory
@@ -62,8 +63,12 @@ namespace Excel
                 }
                 dataSet.Tables.Add(table);
             } while (reader.NextResult());
-            reader.Close();
             return dataSet;
+        }
+
+        public void Close()
+        {
+            reader.Close();
         }
     }
 }

@@ -17,7 +17,7 @@ namespace AR_TaskHandler.Tests
         {
             string dir = s.NewCase();
             s.Exec("CREATE TABLE csv_export (Name nvarchar(50), Qty int, Note nvarchar(50))");
-            s.Exec("INSERT INTO csv_export VALUES ('Acme, Inc.', 5, NULL), ('Beta', 7, 'say \"hi\"'), ('Gamma', 1, 'x')");
+            s.Exec("INSERT INTO csv_export VALUES ('Acme, Inc.', 5, NULL), ('Beta', 7, 'say \"hi\"\rthen'), ('Gamma', 1, 'x')");
             var run = s.RunTasks(dir, @"
   <TaskItem xsi:type=""TaskItemExport"">
     <Name>CsvExportTest</Name>
@@ -30,7 +30,7 @@ namespace AR_TaskHandler.Tests
 
             Assert.Equal(0, run.Code);
             var lines = File.ReadAllLines(Path.Combine(dir, "out", "export_" + DateTime.Now.ToString("yyyyMMdd") + ".csv"));
-            Assert.Equal(new[] { "Name,Qty,Note", "Beta,7,say  hi ", "\"Acme, Inc.\",5," }, lines.Select(l => l.TrimStart('\uFEFF')));
+            Assert.Equal(new[] { "Name,Qty,Note", "Beta,7,\"say \"\"hi\"\" then\"", "\"Acme, Inc.\",5," }, lines.Select(l => l.TrimStart('\uFEFF')));
             Assert.Equal(new object[] { 1, 2, 0, 2, 2 }, s.Monitoring("CsvExportTest"));
         }
 

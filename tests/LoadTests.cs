@@ -52,10 +52,11 @@ namespace AR_TaskHandler.Tests
         }
 
         [Fact]
-        public void Missing_input_fails_the_task_and_closes_monitoring_with_status_3()
+        public void Missing_input_or_sheet_fails_the_task_keeps_the_table_and_closes_monitoring_with_status_3()
         {
             string dir = s.NewCase();
             s.Exec("CREATE TABLE csv_missing (Id int)");
+            s.Exec("INSERT INTO csv_missing VALUES (7)");
             var run = s.RunTasks(dir, @"
   <TaskItem xsi:type=""TaskItemLoadData"">
     <Name>CsvMissingTest</Name>
@@ -67,6 +68,23 @@ namespace AR_TaskHandler.Tests
             Assert.Equal(20, run.Code);
             Assert.Contains("Unable to find input file in/none.csv", run.Output);
             Assert.Equal(3, s.Monitoring("CsvMissingTest")[4]);
+            Assert.Equal(7, s.Rows("SELECT Id FROM csv_missing").Single()[0]);
+
+            Xlsx.Write(Path.Combine(dir, "one.xlsx"), ("Only", new[] { new object[] { "Id" }, new object[] { 8 } }));
+            run = s.RunTasks(dir, @"
+  <TaskItem xsi:type=""TaskItemLoadData"">
+    <Name>SheetMissingTest</Name>
+    <LoadType>EXCEL</LoadType>
+    <DestinationTable>csv_missing</DestinationTable>
+    <InputFile>one.xlsx</InputFile>
+    <SheetPosition>1</SheetPosition>
+    <ArchiveDir>archive</ArchiveDir>
+  </TaskItem>");
+
+            Assert.Equal(20, run.Code);
+            Assert.Contains("sheet position 1 is not in the input file", run.Output);
+            Assert.True(File.Exists(Path.Combine(dir, "one.xlsx")));
+            Assert.Equal(3, s.Monitoring("SheetMissingTest")[4]);
         }
 
         [Fact]
@@ -85,6 +103,7 @@ namespace AR_TaskHandler.Tests
                     new object[] { "A1", "skip me", 10.5 },
                     new object[] { "B2", "skip me", 3 },
                 }));
+            Xlsx.Write(Path.Combine(dir, "in", "second.xlsx"), ("Data", new[] { new object[] { "Title" }, new object[] { "Code", "Amount" }, new object[] { "C3", 4 } }));
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "book.xls"), Path.Combine(dir, "in", "book.xls"));
             var run = s.RunTasks(dir, @"
   <TaskItem xsi:type=""TaskItemLoadData"">
@@ -105,14 +124,23 @@ namespace AR_TaskHandler.Tests
     <DestinationTable>xlsx_target</DestinationTable>
     <Truncate>false</Truncate>
     <InputFile>in/book.xls</InputFile>
+  </TaskItem>
+  <TaskItem xsi:type=""TaskItemLoadData"">
+    <Name>XlsxHeaderRow2Test</Name>
+    <LoadType>EXCEL</LoadType>
+    <DestinationTable>xlsx_target</DestinationTable>
+    <Truncate>false</Truncate>
+    <InputFile>in/second.xlsx</InputFile>
+    <HeaderRowNumber>2</HeaderRowNumber>
   </TaskItem>");
 
             Assert.Equal(0, run.Code);
             var rows = s.Rows("SELECT Code, Amount FROM xlsx_target ORDER BY Code");
             Assert.Equal(new object[] { "A1", 10.5m }, rows[0]);
             Assert.Equal(new object[] { "B2", 3m }, rows[1]);
-            Assert.Equal(new object[] { "X1", 1.5m }, rows[2]);
-            Assert.Equal(new object[] { "X2", 2m }, rows[3]);
+            Assert.Equal(new object[] { "C3", 4m }, rows[2]);
+            Assert.Equal(new object[] { "X1", 1.5m }, rows[3]);
+            Assert.Equal(new object[] { "X2", 2m }, rows[4]);
             Assert.Single(Directory.GetFiles(Path.Combine(dir, "archive"), "book_*.xlsx"));
             Assert.Equal(2, s.Monitoring("XlsxLoadTest")[3]);
         }

@@ -16,16 +16,18 @@ namespace AR_TaskHandler.Tests
         public void AR_report_per_deal_mails_recipients_analyst_or_admin_and_goes_on_after_a_failed_deal()
         {
             string dir = s.NewCase();
-            s.Exec("INSERT INTO Pyramid VALUES ('Acme Corp', 100, 1), ('Acme Corp', 50, 1), ('Beta Ltd', 10, 1), ('Gamma', 5, 1), ('Broken', 2, 1), ('Hidden', 1.5, 0)");
+            s.Exec("INSERT INTO Pyramid VALUES ('Acme Corp', 100, 1), ('Acme Corp', 50, 1), ('Beta Ltd', 10, 1), ('Gamma', 5, 1), ('Broken', 2, 1), ('Delta', 1, 1), ('Hidden', 1.5, 0)");
             s.Exec("INSERT INTO ReportRecipients VALUES ('Acme Corp', 'ACME', 'mgr@acme.example', 'Dear Acme', 'an@mail.example', 'Doe, Jane'), " +
-                "('Beta Ltd', '', '', '', 'beta.analyst@mail.example', 'Roe, Rick'), ('Broken', 'BRK', 'not an address', '', '', '')");
+                "('Beta Ltd', '', '', '', 'beta.analyst@mail.example', 'Roe, Rick'), ('Broken', 'BRK', 'not an address', '', '', ''), ('Delta', 'DLT', 'mgr@delta.example', '', '', '')");
+            Directory.CreateDirectory(Path.Combine(dir, "reports"));
+            File.WriteAllText(Path.Combine(dir, "reports", "AR_DLT.csv"), "an old report");
             s.Mails();
             var run = s.RunTasks(dir, @"
   <TaskItem xsi:type=""TaskItemARReport"">
     <Name>ARReportTest</Name>
     <DealsList>ARReport</DealsList>
     <ExportType>CSV</ExportType>
-    <Query>SELECT [Responsible Entity Name] AS Deal, cost FROM Pyramid WHERE [Responsible Entity Name] = '{0}' ORDER BY cost</Query>
+    <Query>SELECT [Responsible Entity Name] AS Deal, cost FROM Pyramid WHERE [Responsible Entity Name] = '{0}' AND cost &gt; 1 ORDER BY cost</Query>
     <OutputFile>reports/AR_{0}.csv</OutputFile>
     {SMTP}
     <EmailTo>copy@mail.example</EmailTo>
@@ -50,7 +52,9 @@ namespace AR_TaskHandler.Tests
             Assert.Contains("To: report.admin@mail.example", mails[2]);
             Assert.Contains("Subject: !!! Missing deal in Recipients table: Gamma", mails[2]);
             Assert.Contains("ERROR generating report for deal 'Broken'", run.Output);
-            Assert.Equal(new object[] { 4, 3, 1, 0, 3 }, s.Monitoring("ARReportTest"));
+            Assert.False(File.Exists(Path.Combine(dir, "reports", "AR_DLT.csv")));
+            Assert.DoesNotContain(mails, m => m.Contains("mgr@delta.example"));
+            Assert.Equal(new object[] { 5, 4, 1, 0, 3 }, s.Monitoring("ARReportTest"));
         }
 
         [Fact]

@@ -16,7 +16,7 @@ namespace AR_TaskHandler
             //This handler is called only when the common language runtime tries to bind to the assembly and fails.
             String strTempAssmbPath = "";
             List<String> folderPath = new List<String>();
-            String dllName = args.Name.Substring(0, args.Name.IndexOf(",")) ;
+            String dllName = args.Name.Split(',')[0];
 
             if (CheckPropertyExists("AssembliesPath"))
             {

@@ -51,11 +51,11 @@ namespace AR_TaskHandler
 
         public void SendSmtpMail(MailAddress[] Recipients, string Subject, string Body, Attachment[] Files)
         {
-            if (String.Empty == SmtpServer)
+            if (String.IsNullOrEmpty(SmtpServer))
             {
                 throw new Exception("Smtp server not provided");
             }
-            if (String.Empty == SmtpEmailFrom)
+            if (String.IsNullOrEmpty(SmtpEmailFrom))
             {
                 throw new Exception("Smtp email from not provided");
             }
@@ -101,11 +101,11 @@ namespace AR_TaskHandler
         public void SendSmtpMail(MailAddress[] Recipients, string Subject, string Body, Attachment[] Files,
             MailAddress[] CarbonCopies, MailAddress[] BCarbonCopies = null)
         {
-            if (String.Empty == SmtpServer)
+            if (String.IsNullOrEmpty(SmtpServer))
             {
                 throw new Exception("Smtp server not provided");
             }
-            if (String.Empty == SmtpEmailFrom)
+            if (String.IsNullOrEmpty(SmtpEmailFrom))
             {
                 throw new Exception("Smtp email from not provided");
             }
@@ -177,11 +177,11 @@ namespace AR_TaskHandler
         public void SendSmtpMail(List<string> Recipients, string Subject, string Body, List<string> Files,
             string SmtpServer, int SMTPport, string SmtpEmailFrom, List<string> CarbonCopies, List<string> BCarbonCopies = null)
         {
-            if (String.Empty == SmtpServer)
+            if (String.IsNullOrEmpty(SmtpServer))
             {
                 throw new Exception("Smtp server not provided");
             }
-            if (String.Empty == SmtpEmailFrom)
+            if (String.IsNullOrEmpty(SmtpEmailFrom))
             {
                 throw new Exception("Smtp email from not provided");
             }

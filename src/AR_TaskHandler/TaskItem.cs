@@ -219,7 +219,7 @@ namespace AR_TaskHandler
                 queryCommand.CommandText = Query;
                 queryCommand.CommandTimeout = 1800;
 
-                RetVal = (string)queryCommand.ExecuteScalar();
+                RetVal = queryCommand.ExecuteScalar() as string;
             }
             return RetVal;
         }
@@ -227,8 +227,8 @@ namespace AR_TaskHandler
         protected string GetStringFile(string file)
         {
             string RetVal = "";
-            StreamReader myFile = new StreamReader(file);
-            RetVal = myFile.ReadToEnd();
+            using (StreamReader myFile = new StreamReader(file))
+                RetVal = myFile.ReadToEnd();
             return RetVal;
         }
 

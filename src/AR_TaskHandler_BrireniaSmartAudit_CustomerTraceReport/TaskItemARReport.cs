@@ -135,11 +135,11 @@ namespace AR_TaskHandler
 				bool newXlsxFile = false;
 				using (SqlDataReader reader = cmd.ExecuteReader())
 				{
-					if (!reader.HasRows)
-						return;
-
 					if (File.Exists(outputFile))
 						File.Delete(outputFile);
+
+					if (!reader.HasRows)
+						return;
 
 					if (string.IsNullOrEmpty(templateFile))
 					{
@@ -165,7 +165,7 @@ namespace AR_TaskHandler
 			s = value.Replace("\"", "\"\"");
 			if (replWhites)
 				s = s.Replace(Environment.NewLine, " ").Replace("\t", " ");
-			s = ((s.Contains(Environment.NewLine) || s.Contains("\t") || s.Contains(',')) ? "\"" + s + "\"" : s);
+			s = ((s.Contains("\n") || s.Contains("\r") || s.Contains("\t") || s.Contains(',') || s.Contains("\"")) ? "\"" + s + "\"" : s);
 			return s;
 		}
 		private void CreateReportCSV(string outputFile, DealParameters deal, string query)
@@ -180,11 +180,11 @@ namespace AR_TaskHandler
 				cmd.CommandTimeout = 7200;
 				using (SqlDataReader reader = cmd.ExecuteReader())
 				{
-					if (!reader.HasRows)
-						return;
-
 					if (File.Exists(outputFile))
 						File.Delete(outputFile);
+
+					if (!reader.HasRows)
+						return;
 
 					StringBuilder line = new StringBuilder();
 					using (StreamWriter sw = new StreamWriter(outputFile, false, Encoding.Default))
@@ -296,7 +296,7 @@ namespace AR_TaskHandler
 			//Send emails
 			try
 			{
-				if (emailEnabled)
+				if (emailEnabled && File.Exists(sOutputFile)) // no report, no mail
 				{
 					if (!deal.isMissing)
 					{

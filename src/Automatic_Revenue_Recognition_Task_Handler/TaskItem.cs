@@ -116,7 +116,7 @@ namespace AR_TaskHandler
                     }
 
 
-                    eml.TrimEnd(';');
+                    eml = eml.TrimEnd(';');
                 }
             }
             

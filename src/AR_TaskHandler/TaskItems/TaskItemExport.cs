@@ -27,7 +27,7 @@ namespace AR_TaskHandler
         {
             get
             {
-                return string.Format(this.emailAttachmentsStr, DateTime.Now);
+                return string.Format(this.emailAttachmentsStr ?? "", DateTime.Now);
             }
             set {
                 this.emailAttachmentsStr = value;
@@ -111,7 +111,7 @@ namespace AR_TaskHandler
                 for (int colNo = 0; colNo < reader.FieldCount; colNo++)
                 {
                     string columnValue = reader.GetName(colNo);
-                    sb.Append(columnValue.Contains(",") ? "\"" + columnValue + "\"" : columnValue);
+                    sb.Append(columnValue.Contains(",") || columnValue.Contains("\"") ? "\"" + columnValue.Replace("\"", "\"\"") + "\"" : columnValue);
                     if (colNo < reader.FieldCount - 1) // do not add delimiter after last column in row.
                     {
                         sb.Append(",");
@@ -133,9 +133,9 @@ namespace AR_TaskHandler
                             value = "";
                         }
                         else {
-                            value = reader.GetValue(colNo).ToString().Replace("\t", " ").Replace(Environment.NewLine, " ").Replace("\"", " ");
+                            value = reader.GetValue(colNo).ToString().Replace("\t", " ").Replace("\r\n", " ").Replace("\r", " ").Replace("\n", " ");
                         }
-                        sb.Append((value.Contains(",") ? "\"" + value + "\"" : value) + (colNo == reader.FieldCount - 1 ? "" : ","));
+                        sb.Append((value.Contains(",") || value.Contains("\"") ? "\"" + value.Replace("\"", "\"\"") + "\"" : value) + (colNo == reader.FieldCount - 1 ? "" : ","));
                     }
 
                     writer.WriteLine(sb);
@@ -143,7 +143,7 @@ namespace AR_TaskHandler
 
                     if (totalRows % 50000 == 0)
                     {
-                        Console.SetCursorPosition(0, Console.CursorTop);
+                        if (!Console.IsOutputRedirected) Console.SetCursorPosition(0, Console.CursorTop);
                         Console.Write("Rows = {0}", totalRows);
                         if (MonitoringEnabled)
                         {
@@ -152,7 +152,7 @@ namespace AR_TaskHandler
                     }
                 }
                 writer.Close();
-                Console.SetCursorPosition(0, Console.CursorTop);
+                if (!Console.IsOutputRedirected) Console.SetCursorPosition(0, Console.CursorTop);
                 Console.WriteLine("Rows = {0}", totalRows);
                 if (MonitoringEnabled)
                 {

@@ -61,7 +61,7 @@ namespace AR_TaskHandler
                 }
                 return "";
                 } set { 
-                this.columnsToLoad = value.Split(new[] { ',' }).Select(int.Parse).ToList(); 
+                this.columnsToLoad = value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToList(); 
             } }
 
         Dictionary<int, string> columnsMapping;
@@ -89,7 +89,7 @@ namespace AR_TaskHandler
         {
             DataTable table = data;
 
-            if (headerRowPosition < 1)
+            if (headerRowPosition < 0)
             {
                 throw new ArgumentOutOfRangeException("headerRowPosition", "ERROR: Specified headerRowPosition is out of range (" + headerRowPosition.ToString() + ")!");
             }
@@ -178,11 +178,14 @@ namespace AR_TaskHandler
                         excelReader = Excel.ExcelReaderFactory.CreateBinaryReader(stream); break;
                     case ".xlsx":
                         excelReader = Excel.ExcelReaderFactory.CreateOpenXmlReader(stream); break;
+                    default:
+                        throw new NotSupportedException("Unsupported Excel file type " + this.InputFile);
                 }
                 
                     // DataSet - The result of each spreadsheet will be created in the result.Tables
                     excelReader.IsFirstRowAsColumnNames = this.firstRowHeader;
                     var dataSet = excelReader.AsDataSet();
+                    excelReader.Close();
 
                 if (dataSet.Tables.Count > this.SheetPosition)
                 {
@@ -196,7 +199,7 @@ namespace AR_TaskHandler
                         bulkCopy.NotifyAfter = bulkCopy.BatchSize;
 
                         DataTable preparedDateTable = null; 
-                        if (rowsToAdjust > 0)
+                        if (this.HeaderRowNumber > 1)
                         {
                             preparedDateTable = AdjustHeaderRow(rowsToAdjust, dataSet.Tables[this.SheetPosition]);
                         }
@@ -208,7 +211,7 @@ namespace AR_TaskHandler
                         {
                             RenameTableColumns(preparedDateTable);
                         }
-                        if(this.columnsToLoad != null)
+                        if(this.columnsToLoad != null && this.columnsToLoad.Count > 0)
                         {
                             AdjustTableColumns(preparedDateTable);
                         }
@@ -232,6 +235,10 @@ namespace AR_TaskHandler
                         bulkCopy.Close();
                     }
                 }
+                else
+                {
+                    throw new ArgumentOutOfRangeException("SheetPosition", "ERROR: Specified sheet position " + this.SheetPosition + " is not in the input file, which has " + dataSet.Tables.Count + " sheet(s)!");
+                }
             }
             if (!string.IsNullOrEmpty(this.ArchiveDir))
             {
@@ -245,7 +252,7 @@ namespace AR_TaskHandler
                     Directory.CreateDirectory(archivePath);
                 }
                 var newPath = archivePath + Path.GetFileNameWithoutExtension(this.InputFile) + "_" +
-                    DateTime.Now.ToString("yyyyMMdd-hhmmss") + Path.GetExtension(this.InputFile);
+                    DateTime.Now.ToString("yyyyMMdd-HHmmss") + Path.GetExtension(this.InputFile);
 
                 if (File.Exists(newPath))
                 {
@@ -325,7 +332,7 @@ namespace AR_TaskHandler
                     Directory.CreateDirectory(archivePath);
                 }
                 var newPath = archivePath + Path.GetFileNameWithoutExtension(this.InputFile) + "_" +
-                    DateTime.Now.ToString("yyyyMMdd-hhmmss") + Path.GetExtension(this.InputFile);
+                    DateTime.Now.ToString("yyyyMMdd-HHmmss") + Path.GetExtension(this.InputFile);
 
                 if (File.Exists(newPath))
                 {
@@ -413,7 +420,8 @@ namespace AR_TaskHandler
 
             try
             {
-                if (this.truncate)
+                // Empty the table only for a load that can run: Oracle, or a CSV or Excel file that is there
+                if (this.truncate && (this.LoadType == LoadType.Oracle || ((this.LoadType == LoadType.CSV || this.LoadType == LoadType.EXCEL) && File.Exists(this.InputFile))))
                 {
                     using (SqlCommand cmd = new SqlCommand())
                     {

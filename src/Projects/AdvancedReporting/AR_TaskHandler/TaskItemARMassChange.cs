@@ -210,7 +210,7 @@ isnull(Analyst_Email, ''), isnull(Analyst_Name, ''), t.cost, t.number, d.Custome
                         }
                     }
 
-                    result.TrimEnd(';');
+                    result = result.TrimEnd(';');
                 }
             }
 
