@@ -129,7 +129,7 @@ namespace AR_TaskHandler
                     = new
                     CellValue(dc.ColumnName.ToString());
                     theCell.DataType = CellValues.String;
-                    theCell.StyleIndex = 8;
+                    theCell.StyleIndex = 1;
 
                 }
 
@@ -155,7 +155,7 @@ namespace AR_TaskHandler
 
                         if (dr[0].ToString() == "Total")
                         {
-                            theCell.StyleIndex = 8;
+                            theCell.StyleIndex = 1;
                         }
                         theCell.DataType = CellValues.String;
                     }
@@ -166,6 +166,7 @@ namespace AR_TaskHandler
             catch (Exception e)
             {
                 ws.Save();
+                doc.Close();
                 throw (new ArgumentException(string.Format("Exception 1: {0}", e.Message)));
             }
         }
@@ -240,9 +241,11 @@ namespace AR_TaskHandler
             {
                 if (File.Exists(styleXMLFile))
                 {
-                    StreamReader xmlreader = new StreamReader(styleXMLFile);
-                    string xmlstring = xmlreader.ReadToEnd();
-                    ss = new Stylesheet(xmlstring);
+                    using (StreamReader xmlreader = new StreamReader(styleXMLFile))
+                    {
+                        string xmlstring = xmlreader.ReadToEnd();
+                        ss = new Stylesheet(xmlstring);
+                    }
                 }
             }
             catch (Exception e)
@@ -285,7 +288,7 @@ namespace AR_TaskHandler
                         }
                     }
 
-                    UInt32 index = (uint)getNumberOfRowsFromWorskSheetPart(wsPart);
+                    UInt32 index = (uint)getNumberOfRowsFromWorskSheetPart(wsPart) + 1;
 
                     i = 0;
                     contentRow = new Row() { RowIndex = index };
@@ -298,7 +301,7 @@ namespace AR_TaskHandler
                         contentRow.Append(new OpenXmlElement[] { theCell });
                         theCell.CellValue = new CellValue(dc.ColumnName.ToString());
                         theCell.DataType = CellValues.String;
-                        theCell.StyleIndex = 8;
+                        theCell.StyleIndex = 1;
                     }
 
                     double filas = dt.Rows.Count / 90;
@@ -322,7 +325,7 @@ namespace AR_TaskHandler
 
                             if (dr[0].ToString() == "Total")
                             {
-                                theCell.StyleIndex = 8;
+                                theCell.StyleIndex = 1;
                             }
                             theCell.DataType = CellValues.String;
                         }
@@ -435,7 +438,21 @@ namespace AR_TaskHandler
                                     } while (!(reader.ElementType == typeof(Row) && reader.IsEndElement && rowsadded >= rowIndex));
                                     writer.WriteEndElement();
                                 }
-                                else
+                                // Keep the sheet's other rows ahead of the header and the data.
+                                while (reader.Read() && !(reader.ElementType == typeof(SheetData) && reader.IsEndElement))
+                                {
+                                    if (reader.IsStartElement)
+                                    {
+                                        writer.WriteStartElement(reader);
+                                        if (reader.ElementType.IsSubclassOf(typeof(OpenXmlLeafTextElement)))
+                                            writer.WriteString(reader.GetText());
+                                    }
+                                    else if (reader.IsEndElement)
+                                    {
+                                        writer.WriteEndElement();
+                                    }
+                                }
+                                if (insertHeader)
                                 {
                                     Row headerRow = new Row();
                                     writer.WriteStartElement(headerRow);
@@ -472,7 +489,12 @@ namespace AR_TaskHandler
                         }
                         else
                         {
-                            if (reader.IsStartElement) writer.WriteStartElement(reader);
+                            if (reader.IsStartElement)
+                            {
+                                writer.WriteStartElement(reader);
+                                if (reader.ElementType.IsSubclassOf(typeof(OpenXmlLeafTextElement)))
+                                    writer.WriteString(reader.GetText());
+                            }
                             else if (reader.IsEndElement) writer.WriteEndElement();
                         }
                     }
@@ -536,6 +558,7 @@ namespace AR_TaskHandler
                     UInt32 index = (uint)getNumberOfRowsFromWorskSheetPart(wsPart);
                     if (insertHeader && index == 0)
                     {
+                        index++;
                         contentRow = new Row() { RowIndex = index };
                         ws.GetFirstChild<SheetData>().Append(new OpenXmlElement[] { contentRow });
 
@@ -581,7 +604,7 @@ namespace AR_TaskHandler
                             {
                                 Decimal d = reader.GetDecimal(i);
                                 theCell.DataType = CellValues.Number;
-                                theCell.CellValue = new CellValue(d.ToString("0.00000000"));
+                                theCell.CellValue = new CellValue(d.ToString("0.00000000", System.Globalization.CultureInfo.InvariantCulture));
                             }
                             else
                             {
@@ -659,7 +682,7 @@ namespace AR_TaskHandler
 
                             if (dr[0].ToString() == "Total")
                             {
-                                theCell.StyleIndex = 8;
+                                theCell.StyleIndex = 1;
                             }
                             theCell.DataType = CellValues.String;
                         }
@@ -697,7 +720,7 @@ namespace AR_TaskHandler
                         theCell.DataType =
                             new EnumValue<CellValues>(CellValues.Number);
                     }
-                    else if (float.TryParse(text, out better_result))
+                    else if (float.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out better_result))
                     {
                         theCell.CellValue = new CellValue(text);
                         theCell.DataType = CellValues.Number;
