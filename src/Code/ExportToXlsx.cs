@@ -390,6 +390,21 @@ namespace AR_TaskHandler
             return retval;
         }
 
+        // Writes the reader's current start element (with its text, for a leaf text element) or end element.
+        private static void CopyElement(OpenXmlReader reader, OpenXmlWriter writer)
+        {
+            if (reader.IsStartElement)
+            {
+                writer.WriteStartElement(reader);
+                if (reader.ElementType.IsSubclassOf(typeof(OpenXmlLeafTextElement)))
+                    writer.WriteString(reader.GetText());
+            }
+            else if (reader.IsEndElement)
+            {
+                writer.WriteEndElement();
+            }
+        }
+
         public static int AddDataToExistingSheetSAX(string docName, string sheetName, System.Data.SqlClient.SqlDataReader sqlreader, bool insertHeader = true, UInt32 rowIndex = 1)
         {
             int contador = 0;
@@ -422,16 +437,7 @@ namespace AR_TaskHandler
                                     reader.Read(); //Skip header row.
                                     do
                                     {
-                                        if (reader.IsStartElement)
-                                        {
-                                            writer.WriteStartElement(reader);
-                                            if (reader.ElementType.IsSubclassOf(typeof(OpenXmlLeafTextElement)))
-                                                writer.WriteString(reader.GetText());
-                                        }
-                                        else if (reader.IsEndElement)
-                                        {
-                                            writer.WriteEndElement();
-                                        }
+                                        CopyElement(reader, writer);
                                         reader.Read();
                                         if (reader.ElementType == typeof(Row) && reader.IsEndElement)
                                             rowsadded++;
@@ -440,18 +446,7 @@ namespace AR_TaskHandler
                                 }
                                 // Keep the sheet's other rows ahead of the header and the data.
                                 while (reader.Read() && !(reader.ElementType == typeof(SheetData) && reader.IsEndElement))
-                                {
-                                    if (reader.IsStartElement)
-                                    {
-                                        writer.WriteStartElement(reader);
-                                        if (reader.ElementType.IsSubclassOf(typeof(OpenXmlLeafTextElement)))
-                                            writer.WriteString(reader.GetText());
-                                    }
-                                    else if (reader.IsEndElement)
-                                    {
-                                        writer.WriteEndElement();
-                                    }
-                                }
+                                    CopyElement(reader, writer);
                                 if (insertHeader)
                                 {
                                     Row headerRow = new Row();
@@ -489,13 +484,7 @@ namespace AR_TaskHandler
                         }
                         else
                         {
-                            if (reader.IsStartElement)
-                            {
-                                writer.WriteStartElement(reader);
-                                if (reader.ElementType.IsSubclassOf(typeof(OpenXmlLeafTextElement)))
-                                    writer.WriteString(reader.GetText());
-                            }
-                            else if (reader.IsEndElement) writer.WriteEndElement();
+                            CopyElement(reader, writer);
                         }
                     }
 
