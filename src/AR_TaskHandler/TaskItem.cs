@@ -19,7 +19,7 @@ namespace AR_TaskHandler
     [XmlInclude(typeof(TaskItemSummaryReport))]
     public class TaskItem
     {
-        private SqlConnection sqlConector;
+        private SqlConnection sqlConnector;
         private int monitoringId;
         private bool enabled = true;
         private bool monitoringEnabled = true;
@@ -45,7 +45,7 @@ namespace AR_TaskHandler
         public bool MonitoringEnabled { get => monitoringEnabled; set => monitoringEnabled = value; }
 
         [XmlIgnore]
-        public SqlConnection SQLConnector { get { return sqlConector; } set { sqlConector = value; } }
+        public SqlConnection SQLConnector { get { return sqlConnector; } set { sqlConnector = value; } }
 
         public String Name { get; set; }
 

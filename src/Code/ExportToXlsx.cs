@@ -288,7 +288,7 @@ namespace AR_TaskHandler
                         }
                     }
 
-                    UInt32 index = (uint)getNumberOfRowsFromWorskSheetPart(wsPart) + 1;
+                    UInt32 index = (uint)getNumberOfRowsFromWorksheetPart(wsPart) + 1;
 
                     i = 0;
                     contentRow = new Row() { RowIndex = index };
@@ -382,7 +382,7 @@ namespace AR_TaskHandler
             spreadSheet.WorkbookPart.WorkbookStylesPart.Stylesheet.Save();
         }
         
-        private static UInt32Value getNumberOfRowsFromWorskSheetPart(WorksheetPart wsp)
+        private static UInt32Value getNumberOfRowsFromWorksheetPart(WorksheetPart wsp)
         {
             var rows = wsp.Worksheet.Descendants<Row>();
             UInt32Value retval = UInt32Value.FromUInt32((uint)rows.Count());
@@ -416,7 +416,7 @@ namespace AR_TaskHandler
                 {
                     WorkbookPart workBook = spreadSheetDocument.WorkbookPart;
                     WorksheetPart originalSheet = GetWorksheetPartByNameOrFirst(spreadSheetDocument, sheetName);
-                    string origninalSheetId = workBook.GetIdOfPart(originalSheet);
+                    string originalSheetId = workBook.GetIdOfPart(originalSheet);
 
                     WorksheetPart replacementSheet = workBook.AddNewPart<WorksheetPart>();
 
@@ -491,7 +491,7 @@ namespace AR_TaskHandler
                     reader.Close();
                     writer.Close();
 
-                    Sheet sheet = (workBook.Workbook.Descendants<Sheet>().First(s => s.Id.Value.Equals(origninalSheetId)));
+                    Sheet sheet = (workBook.Workbook.Descendants<Sheet>().First(s => s.Id.Value.Equals(originalSheetId)));
                     sheet.Id.Value = replacementPartId;
                     workBook.DeletePart(originalSheet);
 
@@ -544,7 +544,7 @@ namespace AR_TaskHandler
                         }
                     }
 
-                    UInt32 index = (uint)getNumberOfRowsFromWorskSheetPart(wsPart);
+                    UInt32 index = (uint)getNumberOfRowsFromWorksheetPart(wsPart);
                     if (insertHeader && index == 0)
                     {
                         index++;

@@ -249,7 +249,7 @@ isnull(Analyst_Email, ''), isnull(Analyst_Name, ''), t.cost, t.number, d.Custome
                 SqlCmd.CommandType = CommandType.Text;
                 SqlCmd.CommandText = query;
                 SqlCmd.CommandTimeout = 7200;
-                bool rename = false;
+                bool newXlsxFile = false;
 
                 using (var SqlRdr = SqlCmd.ExecuteReader())
                 {
@@ -259,7 +259,7 @@ isnull(Analyst_Email, ''), isnull(Analyst_Name, ''), t.cost, t.number, d.Custome
                     if (String.IsNullOrEmpty(templateFile))
                     {
                         ExportToXlsx.CreateXlsxFile(outputFile, sheetName, 1u);
-                        rename = true;
+                        newXlsxFile = true;
                     }
                     else
                     {
@@ -268,11 +268,11 @@ isnull(Analyst_Email, ''), isnull(Analyst_Name, ''), t.cost, t.number, d.Custome
                         else
                         {
                             ExportToXlsx.CreateXlsxFile(outputFile, sheetName, 1u);
-                            rename = true;
+                            newXlsxFile = true;
                         }
                     }
 
-                    rows = ExportToXlsx.AddDataToExistingSheetSAX(outputFile, sheetName, SqlRdr, rename, 1u);
+                    rows = ExportToXlsx.AddDataToExistingSheetSAX(outputFile, sheetName, SqlRdr, newXlsxFile, 1u);
                 }
             }
 
@@ -539,11 +539,11 @@ isnull(Analyst_Email, ''), isnull(Analyst_Name, ''), t.cost, t.number, d.Custome
                         if (deals.Tables.Count > 1)
                         {
                             // Unmapped Deals
-                            var trUmapped = FormatHTMLDealTable(deals.Tables[1]);
+                            var trUnmapped = FormatHTMLDealTable(deals.Tables[1]);
 
                             if (rowsAssetGroup > 0 && rowsSerialNumber > 0)
                             {
-                                emailBodyReport = string.Format(EmailBody, new object[] { DateTime.Now, trDatas, trUmapped, fileCount, fileList, Region });
+                                emailBodyReport = string.Format(EmailBody, new object[] { DateTime.Now, trDatas, trUnmapped, fileCount, fileList, Region });
                                 attachments.Add(fileOutputAssetGroup);
                                 attachments.Add(fileOutputSerialNumber);
                                 attachments.Add(fileOutputParent);
@@ -552,7 +552,7 @@ isnull(Analyst_Email, ''), isnull(Analyst_Name, ''), t.cost, t.number, d.Custome
                             {
                                 fileCount = "2";
                                 fileList = itemSerialNumber;
-                                emailBodyReport = string.Format(EmailBody, new object[] { DateTime.Now, trDatas, trUmapped, fileCount, fileList, Region });
+                                emailBodyReport = string.Format(EmailBody, new object[] { DateTime.Now, trDatas, trUnmapped, fileCount, fileList, Region });
                                 attachments.Add(fileOutputSerialNumber);
                                 attachments.Add(fileOutputParent);
                             }
@@ -560,7 +560,7 @@ isnull(Analyst_Email, ''), isnull(Analyst_Name, ''), t.cost, t.number, d.Custome
                             {
                                 fileCount = "2";
                                 fileList = itemAssetGroup;
-                                emailBodyReport = string.Format(EmailBody, new object[] { DateTime.Now, trDatas, trUmapped, fileCount, fileList, Region });
+                                emailBodyReport = string.Format(EmailBody, new object[] { DateTime.Now, trDatas, trUnmapped, fileCount, fileList, Region });
                                 attachments.Add(fileOutputAssetGroup);
                                 attachments.Add(fileOutputParent);
                             }

@@ -338,13 +338,13 @@ namespace AR_TaskHandler
 			}
 		}
 
-		private static void CompressFolder(string folderToCompres, string fileName, string fileDestFolderName, string filter = "*.xlsx")
+		private static void CompressFolder(string folderToCompress, string fileName, string fileDestFolderName, string filter = "*.xlsx")
 		{
 			// Delete old zip file
 			if (File.Exists(Path.Combine(fileDestFolderName, fileName)))
 				File.Delete(Path.Combine(fileDestFolderName, fileName));
 
-			string[] sFilesToZip = Directory.GetFiles(folderToCompres, filter);
+			string[] sFilesToZip = Directory.GetFiles(folderToCompress, filter);
 
 			if (sFilesToZip.Length > 0) // Zip only if there are files to zip
 			{
@@ -386,7 +386,7 @@ namespace AR_TaskHandler
 				File.Move(fileName, Path.Combine(fileDestFolderName, fileName));
 		}
 
-		private static void UncompresFile(string archiveFilenameIn, string outFolder)
+		private static void UncompressFile(string archiveFilenameIn, string outFolder)
 		{
 			ZipFile zf = null;
 			try

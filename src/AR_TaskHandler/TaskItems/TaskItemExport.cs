@@ -58,7 +58,7 @@ namespace AR_TaskHandler
         public System.Data.CommandType QueryType { get; set; }
 
         [XmlElement("Parameter")]
-        public List<ParametersPair<string, object>> paramaters { get; set; }
+        public List<ParametersPair<string, object>> Parameters { get; set; }
 
         public string Sheet { get; set; }
 
@@ -225,9 +225,9 @@ namespace AR_TaskHandler
                     cmd.Connection = SQLConnector;
                     cmd.CommandType = this.QueryType;
                     cmd.CommandText = this.Query;
-                    if (paramaters.Count > 0)
+                    if (Parameters.Count > 0)
                     {
-                        foreach (var param in paramaters)
+                        foreach (var param in Parameters)
                         {
                             cmd.Parameters.Add(new SqlParameter(param.Key, param.Value));
                         }
@@ -284,13 +284,13 @@ namespace AR_TaskHandler
                 {
                     EmailModule Email = EmailModule.Instance;
 
-                    List<string> mailFrom = new List<string>();
+                    List<string> mailTo = new List<string>();
                     List<string> mailCC = new List<string>();
                     List<string> mailBCC = new List<string>();
                     List<string> emailAttachments = new List<string>();
                     var sub = string.Format(this.EmailSubject, DateTime.Now);
 
-                    mailFrom = EmailTo.Split(new[] { ';', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim()).ToList();
+                    mailTo = EmailTo.Split(new[] { ';', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim()).ToList();
                     if (!String.IsNullOrEmpty(EmailCC))
                     {
                         mailCC = EmailCC.Split(new[] { ';', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim()).ToList();
@@ -303,7 +303,7 @@ namespace AR_TaskHandler
                     var attachments = EmailAttachmentsStr.Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries);
                     emailAttachments = attachments.Select(p => p.Trim()).ToList();
                     Email.SendSmtpMail(
-                        Recipients: mailFrom,
+                        Recipients: mailTo,
                         Subject: sub,
                         Body: EmailBody,
                         Files: emailAttachments,

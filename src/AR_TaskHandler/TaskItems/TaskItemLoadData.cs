@@ -198,25 +198,25 @@ namespace AR_TaskHandler
                             SqlRowsCopiedEventHandler(this.OnSqlRowsCopied);
                         bulkCopy.NotifyAfter = bulkCopy.BatchSize;
 
-                        DataTable preparedDateTable = null; 
+                        DataTable preparedDataTable = null; 
                         if (this.HeaderRowNumber > 1)
                         {
-                            preparedDateTable = AdjustHeaderRow(rowsToAdjust, dataSet.Tables[this.SheetPosition]);
+                            preparedDataTable = AdjustHeaderRow(rowsToAdjust, dataSet.Tables[this.SheetPosition]);
                         }
                         else
                         {
-                            preparedDateTable = dataSet.Tables[this.SheetPosition];
+                            preparedDataTable = dataSet.Tables[this.SheetPosition];
                         }
                         if (this.columnsMapping != null)
                         {
-                            RenameTableColumns(preparedDateTable);
+                            RenameTableColumns(preparedDataTable);
                         }
                         if(this.columnsToLoad != null && this.columnsToLoad.Count > 0)
                         {
-                            AdjustTableColumns(preparedDateTable);
+                            AdjustTableColumns(preparedDataTable);
                         }
 
-                        foreach (DataColumn col in preparedDateTable.Columns)
+                        foreach (DataColumn col in preparedDataTable.Columns)
                         {
                             bulkCopy.ColumnMappings.Add(col.ColumnName, col.ColumnName);
                         }
@@ -225,7 +225,7 @@ namespace AR_TaskHandler
 
                         Console.WriteLine("Starting import...");
                         bulkCopy.BulkCopyTimeout = 7200; // 2 hours
-                        bulkCopy.WriteToServer(preparedDateTable);
+                        bulkCopy.WriteToServer(preparedDataTable);
                         DateTime endTime = DateTime.Now;
                         TimeSpan executionTime = endTime.Subtract(startTime);
                         totalRows = bulkCopy.RowsCopiedCount();
@@ -393,7 +393,7 @@ namespace AR_TaskHandler
             }
         }
 
-        private int PerfomrSQLLoad()
+        private int PerformSQLLoad()
         {
             throw new NotSupportedException("SQL load is not supported.");
         }
@@ -437,7 +437,7 @@ namespace AR_TaskHandler
                     case LoadType.CSV: { Total = PerformCSVLoad(); break; }
                     case LoadType.EXCEL: { Total = PerformExcelLoad(); break; }
                     case LoadType.Oracle: { Total = PerformOracleLoad(); break; }
-                    case LoadType.SQL: { Total = PerfomrSQLLoad(); break; }
+                    case LoadType.SQL: { Total = PerformSQLLoad(); break; }
                     default: { throw new ArgumentException("Unknown Load Type"); }
                 }
             }

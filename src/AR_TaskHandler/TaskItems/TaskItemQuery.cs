@@ -10,7 +10,7 @@ namespace AR_TaskHandler
         public String Query { get; set; }
 
         [System.Xml.Serialization.XmlElement("Parameter")]
-        public List<ParametersPair<String, Object>> paramaters { get; set; }
+        public List<ParametersPair<String, Object>> Parameters { get; set; }
 
         public TaskItemQuery()
         {
@@ -29,9 +29,9 @@ namespace AR_TaskHandler
                 command.CommandType = this.QueryType;
                 command.CommandText = this.Query;
 
-                if (paramaters.Count > 0 )
+                if (Parameters.Count > 0 )
                 {                                     
-                    foreach (ParametersPair<string, object> param in paramaters)
+                    foreach (ParametersPair<string, object> param in Parameters)
                     {
                         command.Parameters.Add(new System.Data.SqlClient.SqlParameter(param.Key, param.Value));
                     }
