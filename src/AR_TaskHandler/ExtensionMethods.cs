@@ -8,17 +8,13 @@ namespace AR_TaskHandler
     {
         public static int RowsCopiedCount(this SqlBulkCopy bulkCopy)
         {
-            FieldInfo rowsCopiedField = null;
-            if (rowsCopiedField == null)
-                rowsCopiedField = typeof(SqlBulkCopy).GetField("_rowsCopied",
+            FieldInfo rowsCopiedField = typeof(SqlBulkCopy).GetField("_rowsCopied",
                     BindingFlags.NonPublic | BindingFlags.GetField | BindingFlags.Instance);
             return (int)rowsCopiedField.GetValue(bulkCopy);
         }
         public static int RowsCopiedCount(this Oracle.DataAccess.Client.OracleBulkCopy bulkCopy)
         {
-            FieldInfo rowsCopiedField = null;
-            if (rowsCopiedField == null)
-                rowsCopiedField = typeof(Oracle.DataAccess.Client.OracleBulkCopy).GetField("_rowsCopied",
+            FieldInfo rowsCopiedField = typeof(Oracle.DataAccess.Client.OracleBulkCopy).GetField("_rowsCopied",
                     BindingFlags.NonPublic | BindingFlags.GetField | BindingFlags.Instance);
             return (int)rowsCopiedField.GetValue(bulkCopy);
         }

@@ -340,13 +340,10 @@ namespace AR_TaskHandler
                 {
                     SQLConn.Open();
 
-                    Tasks tasks = new Tasks();
-
                     XmlSerializer serializer = new XmlSerializer(typeof(Tasks));
                     using (TextReader reader = new StreamReader(connPath))
                     {
-                        var tasksData = serializer.Deserialize(reader);
-                        tasks = (Tasks)tasksData;
+                        Tasks tasks = (Tasks)serializer.Deserialize(reader);
                         if (tasks.LogFile != null)
                         {
                             // Log file directory exists?

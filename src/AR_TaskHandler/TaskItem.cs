@@ -96,13 +96,12 @@ namespace AR_TaskHandler
             }
             set
             {
-                string newValue = value;
-                if (newValue.Contains("FILE:"))
-                    emailBody = GetStringFile(newValue.Replace("FILE:", ""));
-                else if (newValue.Contains("QUERY:"))
-                    emailBody = GetStringQuery(newValue.Replace("QUERY:", ""));
+                if (value.Contains("FILE:"))
+                    emailBody = GetStringFile(value.Replace("FILE:", ""));
+                else if (value.Contains("QUERY:"))
+                    emailBody = GetStringQuery(value.Replace("QUERY:", ""));
                 else
-                    emailBody = newValue;
+                    emailBody = value;
             }
         }
         public string EmailBodyEmpty
@@ -113,13 +112,12 @@ namespace AR_TaskHandler
             }
             set
             {
-                string newValue = value;
-                if (newValue.Contains("FILE:"))
-                    emailBodyEmpty = GetStringFile(newValue.Replace("FILE:", ""));
-                else if (newValue.Contains("QUERY:"))
-                    emailBodyEmpty = GetStringQuery(newValue.Replace("QUERY:", ""));
+                if (value.Contains("FILE:"))
+                    emailBodyEmpty = GetStringFile(value.Replace("FILE:", ""));
+                else if (value.Contains("QUERY:"))
+                    emailBodyEmpty = GetStringQuery(value.Replace("QUERY:", ""));
                 else
-                    emailBodyEmpty = newValue;
+                    emailBodyEmpty = value;
             }
         }
 
@@ -157,13 +155,12 @@ namespace AR_TaskHandler
             }
             set
             {
-                string content = value;
-                if (content.Contains("FILE:"))
-                    baseTR = GetStringFile(content.Replace("FILE:", ""));
-                else if (content.Contains("QUERY:"))
-                    baseTR = GetStringQuery(content.Replace("QUERY:", ""));
+                if (value.Contains("FILE:"))
+                    baseTR = GetStringFile(value.Replace("FILE:", ""));
+                else if (value.Contains("QUERY:"))
+                    baseTR = GetStringQuery(value.Replace("QUERY:", ""));
                 else
-                    baseTR = content;
+                    baseTR = value;
             }
         }
         public string HTMLSummaryRow
@@ -174,13 +171,12 @@ namespace AR_TaskHandler
             }
             set
             {
-                string content = value;
-                if (content.Contains("FILE:"))
-                    sumTR = GetStringFile(content.Replace("FILE:", ""));
-                else if (content.Contains("QUERY:"))
-                    sumTR = GetStringQuery(content.Replace("QUERY:", ""));
+                if (value.Contains("FILE:"))
+                    sumTR = GetStringFile(value.Replace("FILE:", ""));
+                else if (value.Contains("QUERY:"))
+                    sumTR = GetStringQuery(value.Replace("QUERY:", ""));
                 else
-                    sumTR = content;
+                    sumTR = value;
             }
         }
 
@@ -244,7 +240,7 @@ namespace AR_TaskHandler
                     cmd.CommandType = CommandType.StoredProcedure;
 
                     cmd.Parameters.Add(new SqlParameter("@sDealId", "AR"));
-                    cmd.Parameters.Add(new SqlParameter("@lDealId", (int)91));
+                    cmd.Parameters.Add(new SqlParameter("@lDealId", 91));
                     cmd.Parameters.Add(new SqlParameter("@iCount", iCount));
                     cmd.Parameters.Add(new SqlParameter("@sGroupText", ""));
                     cmd.Parameters.Add(new SqlParameter("@sName", (string.IsNullOrEmpty(MonitoringName))?Name:MonitoringName));

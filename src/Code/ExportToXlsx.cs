@@ -133,12 +133,6 @@ namespace AR_TaskHandler
 
                 }
 
-                double filas = dt.Rows.Count / 90;
-                int modulodivision = (int)Math.Floor(filas) + 1;
-                if (modulodivision == 0)
-                {
-                    modulodivision = 1;
-                }
                 foreach (DataRow dr in dt.Rows)
                 {
                     index++;
@@ -304,12 +298,6 @@ namespace AR_TaskHandler
                         theCell.StyleIndex = 1;
                     }
 
-                    double filas = dt.Rows.Count / 90;
-                    int modulodivision = (int)Math.Floor(filas) + 1;
-                    if (modulodivision == 0)
-                    {
-                        modulodivision = 1;
-                    }
                     foreach (DataRow dr in dt.Rows)
                     {
                         index++;
@@ -571,7 +559,6 @@ namespace AR_TaskHandler
 
                         for (i = 0; i < reader.FieldCount; i++)
                         {
-                            Type type = reader.GetType();
                             theCell = new Cell() { CellReference = columns2[i] + index };
                             contentRow.Append(new OpenXmlElement[] { theCell });
                             theCell.StyleIndex = 0;
@@ -650,12 +637,6 @@ namespace AR_TaskHandler
 
                     i = 0;
 
-                    double filas = dt.Rows.Count / 90;
-                    int modulodivision = (int)Math.Floor(filas) + 1;
-                    if (modulodivision == 0)
-                    {
-                        modulodivision = 1;
-                    }
                     foreach (DataRow dr in dt.Rows)
                     {
                         index++;
@@ -815,7 +796,6 @@ namespace AR_TaskHandler
                 SpreadsheetDocument.Open(docName, true))
             {
              
-                DocumentFormat.OpenXml.Spreadsheet.Sheet theSheet = (DocumentFormat.OpenXml.Spreadsheet.Sheet)spreadSheet.WorkbookPart.Workbook.Sheets.FirstOrDefault();
                 var wsPart = GetWorksheetPartByName(spreadSheet, sheetName);
 
                 Cell theCell = GetCell(wsPart.Worksheet,

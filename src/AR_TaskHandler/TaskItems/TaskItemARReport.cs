@@ -161,8 +161,7 @@ namespace AR_TaskHandler
 		}
 		private string AdjustCSVvalue(string value, bool replWhites = false)
 		{
-			string s = "";
-			s = value.Replace("\"", "\"\"");
+			string s = value.Replace("\"", "\"\"");
 			if (replWhites)
 				s = s.Replace(Environment.NewLine, " ").Replace("\t", " ");
 			s = ((s.Contains("\n") || s.Contains("\r") || s.Contains("\t") || s.Contains(',') || s.Contains("\"")) ? "\"" + s + "\"" : s);
