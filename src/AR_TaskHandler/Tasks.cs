@@ -56,7 +56,6 @@ namespace AR_TaskHandler
         public string LogFile { get; set; }
 
         private SqlConnection sqlConnector;
-        private string logFile;
 
         [System.Xml.Serialization.XmlIgnore]
         public SqlConnection SQLconnector

@@ -32,7 +32,6 @@ namespace AR_TaskHandler
             }
             string relationshipId = wbp.GetIdOfPart(currentWorksheetPart);
             currentWorksheetPart.Worksheet = new Worksheet(new SheetData());
-            Worksheet ws = currentWorksheetPart.Worksheet;
             if (!sheetexist)
             {
                 sheets.Append(new OpenXmlElement[] { new Sheet() { Id = relationshipId, SheetId = id, Name = sheetname } });
